@@ -35,7 +35,7 @@ internal static class Program
         // the server is https only - make sure modern TLS is used
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-        string manifestUrl = "https://game-downloads.example/tro/download/latest.json";
+        string manifestUrl = Config.ManifestUrl;
         string dir = null;            // install location (no particular one = recommended)
         bool uninstall = false;       // run the uninstaller
         bool silent = false;          // no window: for scripts / tasks
@@ -251,7 +251,7 @@ internal class Installer
     /// </summary>
     public string Install()
     {
-        string part = Path.Combine(TempDir(), M.file + ".part");
+        string part = Path.Combine(TempDir(), Path.GetFileName(M.file) + ".part");
         Download(part);
 
         Say("Checking the download...", "Making sure every byte arrived safely", -1);
