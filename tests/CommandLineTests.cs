@@ -27,4 +27,19 @@ public class CommandLineTests
             Assert.Equal((int)(new FileInfo(Path.Combine(dir, "TradeRoutesOnline.exe")).Length / 1024), k.GetValue("EstimatedSize"));
         }
     }
+
+    [Fact] // job 13
+    public void UninstallRemovesEntryShortcutAndFolder()
+    {
+        string url = Here.Publish("uninstall", "1.0.0"), dir = Here.Fresh("uninstall");
+        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        string desktop = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "Trade Routes Online.lnk");
+        Directory.CreateDirectory(Path.GetDirectoryName(desktop));
+        File.WriteAllText(desktop, "");
+
+        Assert.Equal(0, Here.Run(Path.Combine(dir, "TRO_Installer.exe"), "/uninstall", "/silent"));
+        Assert.False(File.Exists(desktop));
+        using (var k = Registry.CurrentUser.OpenSubKey(Program.RegKey)) Assert.Null(k);
+        Assert.True(Here.WaitUntil(() => !Directory.Exists(dir)), "the folder is still there");
+    }
 }
