@@ -28,6 +28,56 @@ public class CommandLineTests
         }
     }
 
+    [Fact] // job 10
+    public void PartFileIsResumedAndTheDownloadChecked()
+    {
+        string url = Here.Publish("resume", "1.0.0"), part = Path.Combine(Here.Temp, "tro-1.0.0.zip.part");
+        long size = new FileInfo(Path.Combine(Here.Www, "resume", "tro-1.0.0.zip")).Length;
+
+        // Wrong bytes shorter than the file are resumed with Range, so the whole fails its checksum.
+        string dir = Here.Fresh("resume");
+        Directory.CreateDirectory(Here.Temp);
+        File.WriteAllBytes(part, new byte[size / 2]);
+        Assert.Equal(1, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Contains("FAILED The downloaded file is damaged", Here.Log());
+        Assert.False(File.Exists(part));
+
+        // A part longer than the file cannot be a start of it: the download starts over.
+        File.WriteAllBytes(part, new byte[size + 10]);
+        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal("1.0.0", Here.Version(dir));
+
+        dir = Here.Fresh("resume");
+        Here.Edit("resume", m => m["size"] = size + 1);
+        Assert.Equal(1, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Contains("FAILED The download stopped early.", Here.Log());
+    }
+
+    [Fact] // job 10
+    public void FileMayLieElsewhereAndZipEntriesStayInTheFolder()
+    {
+        string url = Here.Publish("files", "1.0.0"), zip = Path.Combine(Here.Www, "files", "tro-1.0.0.zip");
+        Directory.CreateDirectory(Path.Combine(Here.Www, "files", "builds"));
+        File.Copy(zip, Path.Combine(Here.Www, "files", "builds", "tro-1.0.0.zip"));
+        foreach (string file in new[] { "builds/tro-1.0.0.zip", Here.Url("files") + "tro-1.0.0.zip" })
+        {
+            string dir = Here.Fresh("files");
+            Here.Edit("files", m => m["file"] = file);
+            Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+            Assert.Equal("1.0.0", Here.Version(dir));
+        }
+
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Update))
+            using (var w = new StreamWriter(z.CreateEntry("../escaped.txt").Open())) w.Write("out");
+        byte[] data = File.ReadAllBytes(zip);
+        Here.Edit("files", m => { m["file"] = "tro-1.0.0.zip"; m["size"] = data.Length;
+            m["sha256"] = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(data).Select(b => b.ToString("x2"))); });
+        string into = Here.Fresh("files");
+        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + into));
+        Assert.True(File.Exists(Path.Combine(into, "TradeRoutesOnline.exe")));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(into), "escaped.txt", SearchOption.AllDirectories));
+    }
+
     [Fact] // job 13
     public void UninstallRemovesEntryShortcutAndFolder()
     {
