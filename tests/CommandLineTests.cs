@@ -7,7 +7,6 @@ using Xunit;
 /// <summary>The installer run as a child process, the way scripts and the game run it.</summary>
 public class CommandLineTests
 {
-
     [Fact] // job 2
     public void SilentInstallUnpacksChecksAndRegisters()
     {
@@ -76,6 +75,21 @@ public class CommandLineTests
         Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + into));
         Assert.True(File.Exists(Path.Combine(into, "TradeRoutesOnline.exe")));
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(into), "escaped.txt", SearchOption.AllDirectories));
+    }
+
+    [Fact] // job 12
+    public void UpdateFromTheGame()
+    {
+        // /auto: the window installs without a click.
+        string url = Here.Publish("auto", "1.0.0"), dir = Here.Fresh("auto");
+        using (var w = new Window(url, dir, true)) w.WaitFor(() => w.Enabled("Play"));
+        Assert.Equal("1.0.0", Here.Version(dir));
+
+        // Run from its own folder, the installer hands the work to a copy in the temp folder.
+        Here.Publish("auto", "1.1.0");
+        Assert.Equal(0, Here.Run(Path.Combine(dir, "TRO_Installer.exe"), "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.True(File.Exists(Path.Combine(Here.Temp, "TRO_Installer_update.exe")));
+        Assert.True(Here.WaitUntil(() => File.Exists(Path.Combine(dir, "version.txt")) && Here.Version(dir) == "1.1.0"), "the copy did not update");
     }
 
     [Fact] // job 13
