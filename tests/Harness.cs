@@ -47,8 +47,9 @@ static class Here
     {
         if (Directory.Exists(Www)) Directory.Delete(Www, true);
         Directory.CreateDirectory(Www);
-        var p = Process.Start(new ProcessStartInfo("busybox", "httpd -f -p 127.0.0.1:" + Port + " -h " + Www) { UseShellExecute = false });
-        AppDomain.CurrentDomain.ProcessExit += delegate { try { p.Kill(); } catch { } };
+        // The shell stops the server once this process is gone and its end of the pipe closes.
+        var p = Process.Start(new ProcessStartInfo("sh", "-c \"busybox httpd -f -p 127.0.0.1:" + Port + " -h " + Www + " & read x; kill $!\"")
+            { UseShellExecute = false, RedirectStandardInput = true });
         Assert.True(WaitUntil(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch { return false; } }), "busybox httpd");
         return p;
     }
