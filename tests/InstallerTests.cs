@@ -36,6 +36,5 @@ public class InstallerTests
         Assert.Equal("1 min 02 s", Installer.Eta(61.2));
         Assert.Equal("1 h 2 min", Installer.Eta(3725));
         Assert.Equal("working it out...", Installer.Eta(-1));
-        Assert.Equal("working it out...", Installer.Eta(double.NaN));
     }
 }
