@@ -11,7 +11,7 @@ public class CommandLineTests
     public void SilentInstallUnpacksChecksAndRegisters()
     {
         string url = Here.Publish("silent", "1.0.0"), dir = Here.Fresh("silent");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
 
         Assert.Equal("1.0.0", Here.Version(dir));
         Assert.True(File.Exists(Path.Combine(dir, "TradeRoutesOnline.exe")));
@@ -37,18 +37,18 @@ public class CommandLineTests
         string dir = Here.Fresh("resume");
         Directory.CreateDirectory(Here.Temp);
         File.WriteAllBytes(part, new byte[size / 2]);
-        Assert.Equal(1, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(1, Here.Silent(url, dir));
         Assert.Contains("FAILED The downloaded file is damaged", Here.Log());
         Assert.False(File.Exists(part));
 
         // A part longer than the file cannot be a start of it: the download starts over.
         File.WriteAllBytes(part, new byte[size + 10]);
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
         Assert.Equal("1.0.0", Here.Version(dir));
 
         dir = Here.Fresh("resume");
         Here.Edit("resume", m => m["size"] = size + 1);
-        Assert.Equal(1, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(1, Here.Silent(url, dir));
         Assert.Contains("FAILED The download stopped early.", Here.Log());
     }
 
@@ -62,7 +62,7 @@ public class CommandLineTests
         {
             string dir = Here.Fresh("files");
             Here.Edit("files", m => m["file"] = file);
-            Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+            Assert.Equal(0, Here.Silent(url, dir));
             Assert.Equal("1.0.0", Here.Version(dir));
         }
 
@@ -72,7 +72,7 @@ public class CommandLineTests
         Here.Edit("files", m => { m["file"] = "tro-1.0.0.zip"; m["size"] = data.Length;
             m["sha256"] = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(data).Select(b => b.ToString("x2"))); });
         string into = Here.Fresh("files");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + into));
+        Assert.Equal(0, Here.Silent(url, into));
         Assert.True(File.Exists(Path.Combine(into, "TradeRoutesOnline.exe")));
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(into), "escaped.txt", SearchOption.AllDirectories));
     }
@@ -96,7 +96,7 @@ public class CommandLineTests
     public void UninstallRemovesEntryShortcutAndFolder()
     {
         string url = Here.Publish("uninstall", "1.0.0"), dir = Here.Fresh("uninstall");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
         string desktop = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "Trade Routes Online.lnk");
         Directory.CreateDirectory(Path.GetDirectoryName(desktop));
         File.WriteAllText(desktop, "");

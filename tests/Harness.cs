@@ -25,7 +25,7 @@ static class Here
     public static readonly string Temp = Path.Combine(Path.GetTempPath(), "TRO_Installer");
     public static readonly string Www = Path.Combine(Path.GetTempPath(), "www");
     public static readonly int Port = FreePort();
-    static readonly Process httpd = Serve();
+    static readonly Process httpd = Serve();      // started with the first use of Here
 
     static string FindRoot()
     {
@@ -102,6 +102,9 @@ static class Here
             return p.ExitCode;
         }
     }
+
+    /// <summary>The silent install, as a script runs it.</summary>
+    public static int Silent(string url, string dir) { return Run(Exe, "/silent", "/manifest=" + url, "/dir=" + dir); }
 
     public static string Log() { return File.ReadAllText(Path.Combine(Temp, "install.log")); }
 

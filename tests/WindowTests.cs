@@ -31,7 +31,7 @@ public class WindowTests
     public void UpdateReplacesTheOlderVersionWhole()
     {
         string url = Here.Publish("update", "1.0.0"), dir = Here.Fresh("update");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
         File.WriteAllText(Path.Combine(dir, "old.dat"), "");
         Here.Publish("update", "1.1.0");
         using (var w = new Window(url, dir))
@@ -50,9 +50,9 @@ public class WindowTests
     public void UpToDateOffersPlayAndDownloadsNothing()
     {
         string url = Here.Publish("current", "1.0.0"), dir = Here.Fresh("current");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
         File.Delete(Path.Combine(Here.Www, "current", "tro-1.0.0.zip"));   // any download would fail now
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
         Assert.Contains("Already up to date 1.0.0", Here.Log());
         using (var w = new Window(url, dir))
         {
@@ -65,7 +65,7 @@ public class WindowTests
     public void PlayStartsTheGameAndCloses()
     {
         string url = Here.Publish("play", "1.0.0"), dir = Here.Fresh("play");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + dir));
+        Assert.Equal(0, Here.Silent(url, dir));
         using (var w = new Window(url, dir))
         {
             w.WaitFor(() => w.Enabled("Play"));
@@ -125,7 +125,7 @@ public class WindowTests
         string url = Here.Publish("change", "1.0.0");
         string home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
         string sub = Path.Combine(home, "Trade Routes Online");
-        Assert.Equal(0, Here.Run(Here.Exe, "/silent", "/manifest=" + url, "/dir=" + sub));
+        Assert.Equal(0, Here.Silent(url, sub));
         using (var w = new Window(url, Here.Fresh("change")))
         {
             w.WaitFor(() => w.Enabled("Install"));
@@ -164,7 +164,7 @@ public class WindowTests
             Assert.Contains("Could not reach the game server.", w.Texts());
             Assert.False(w.Enabled("Install"));
         }
-        Assert.Equal(1, Here.Run(Here.Exe, "/silent", "/manifest=" + none, "/dir=" + dir));
+        Assert.Equal(1, Here.Silent(none, dir));
         Assert.Contains("FAILED", Here.Log());
 
         string url = Here.Publish("nofile", "1.0.0");
