@@ -540,9 +540,13 @@ internal static class Uninstaller
                 if (k != null) dir = k.GetValue("InstallLocation") as string;
         }
         catch { }
-        // Without a registry entry the folder this exe runs from is taken as the install folder.
+        // Without a registry entry the folder this exe runs from is taken as the install folder,
+        // but only when the game is installed there, so a folder it was merely downloaded to stays.
         if (dir == null)
-            dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        {
+            string here = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            if (new Installer(null, here, null).InstalledVersion() != null) dir = here;
+        }
 
         if (!silent && System.Windows.Forms.MessageBox.Show(
                 "Remove Trade Routes Online from this computer?\n\nYour account and characters are kept on the server.",
@@ -562,7 +566,7 @@ internal static class Uninstaller
             "/v:on /c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"!TRO_UNINSTALL_DIR!\"")
         { CreateNoWindow = true, UseShellExecute = false };
         psi.EnvironmentVariables["TRO_UNINSTALL_DIR"] = dir;
-        Process.Start(psi);
+        if (dir != null) Process.Start(psi);
 
         if (!silent) System.Windows.Forms.MessageBox.Show("Trade Routes Online was removed.", "Uninstall");
         return 0;

@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -105,5 +106,13 @@ public class CommandLineTests
         Assert.False(File.Exists(desktop));
         using (var k = Registry.CurrentUser.OpenSubKey(Program.RegKey)) Assert.Null(k);
         Assert.True(Here.WaitUntil(() => !Directory.Exists(dir)), "the folder is still there");
+
+        // Without an entry, the folder the installer runs from is removed only when the game is in it.
+        string downloads = Path.Combine(Path.GetTempPath(), "downloads");
+        Directory.CreateDirectory(downloads);
+        File.Copy(Here.Exe, Path.Combine(downloads, "TRO_Installer.exe"), true);
+        Assert.Equal(0, Here.Run(Path.Combine(downloads, "TRO_Installer.exe"), "/uninstall", "/silent"));
+        Thread.Sleep(4000);
+        Assert.True(File.Exists(Path.Combine(downloads, "TRO_Installer.exe")));
     }
 }
