@@ -439,7 +439,7 @@ internal class Installer
     /// A real Windows shortcut (.lnk), made through WScript.Shell, which ships
     /// with every Windows, so there is nothing extra to install.
     /// </summary>
-    private static void MakeLink(string path, string target, string workDir)
+    private static void MakeLink(string path, string target, string workDir, string args = "")
     {
         // Returns quietly when the WScript.Shell class cannot be found; other COM errors are
         // thrown to the caller, which ignores them.
@@ -450,6 +450,7 @@ internal class Installer
         Type sct = sc.GetType();
         sct.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target });
         sct.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { workDir });
+        sct.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { args });
         sct.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "Trade Routes Online" });
         sct.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
     }
@@ -464,7 +465,7 @@ internal class Installer
             Directory.CreateDirectory(startMenu);
             MakeLink(Path.Combine(startMenu, "Trade Routes Online.lnk"), exe, dir);
             MakeLink(Path.Combine(startMenu, "Uninstall Trade Routes Online.lnk"),
-                     Path.Combine(dir, "TRO_Installer.exe"), dir);
+                     Path.Combine(dir, "TRO_Installer.exe"), dir, "/uninstall");
         }
         catch { }   // a shortcut failing is not worth aborting a successful install
     }
