@@ -66,6 +66,8 @@ internal class InstallerForm : Form
         // checked again.
         change.Click += delegate { using (var d = new FolderBrowserDialog { Description = "Choose a folder for the game" })
                                      if (d.ShowDialog() == DialogResult.OK) { folder.Text = Path.Combine(d.SelectedPath, "Trade Routes Online"); Prepare(); } };
+        // A folder typed into the box is checked again too, once the box is left.
+        folder.Leave += delegate { if (folder.Text != inst_.Dir) Prepare(); };
         // After an install or when up to date, exePath is set and the button plays; otherwise it
         // installs.
         go.Click     += delegate { if (exePath != null) { Process.Start(exePath); Close(); } else StartInstall(); };
@@ -143,19 +145,22 @@ internal class InstallerForm : Form
                 else bar.Style = ProgressBarStyle.Marquee; });
         });
         // The manifest fetch and disk check run off the UI thread; every control change goes back
-        // through Ui.
+        // through Ui. The thread keeps its own Installer, and its results are dropped once a
+        // later Prepare has replaced it.
+        Installer cur = inst_;
         new Thread(delegate()
         {
             try {
-                inst_.LoadManifest();
-                string have = inst_.InstalledVersion();
-                Manifest m = inst_.M;
-                long free = inst_.FreeSpace();
+                cur.LoadManifest();
+                string have = cur.InstalledVersion();
+                Manifest m = cur.M;
+                long free = cur.FreeSpace();
                 // The margin covers the download kept next to the unpacked game plus 200 MB spare;
                 // e.g. 1.5 GB unpacked and 600 MB download need more than 2.3 GB free.
                 bool enough = free > (m.unpacked_size + m.size + 200L * 1024 * 1024);
                 Ui(delegate
                 {
+                    if (cur != inst_) return;
                     notes.Enabled = ( m.release_notes != null && m.release_notes.Length > 0 );
                     info.Text = "Version " + m.version + "   -   download " + Installer.Size(m.size)
                                 + "   -   needs about " + Installer.Size(m.unpacked_size + m.size) + " of free space (" + Installer.Size(free) + " free)\r\n" + (m.notes ?? "");
@@ -163,7 +168,7 @@ internal class InstallerForm : Form
                     // the exe named in the manifest from this folder.
                     if (have == m.version) {
                         status.Text = "Up to date"; detail.Text = "Version " + have + " is already installed here.";
-                        exePath = Path.Combine(folder.Text, m.exe); go.Text = "Play"; go.Enabled = true;
+                        exePath = Path.Combine(cur.Dir, m.exe); go.Text = "Play"; go.Enabled = true;
                     } else {
                         if (have != null) detail.Text = "An older version (" + have + ") is installed here and will be updated.";
                         go.Text = have != null ? "Update" : "Install";
@@ -177,7 +182,7 @@ internal class InstallerForm : Form
             } catch (Exception e) {
                 // Any failure in fetching or reading the manifest ends here, leaving Install
                 // disabled.
-                Ui(delegate { info.Text = "Could not reach the game server."; status.Text = "No connection";
+                Ui(delegate { if (cur != inst_) return; info.Text = "Could not reach the game server."; status.Text = "No connection";
                     detail.Text = e.Message + "\r\nCheck your internet connection, then close this window and open the installer again."; bar.Style = ProgressBarStyle.Continuous; });
             }
         }) { IsBackground = true }.Start();

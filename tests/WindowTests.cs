@@ -139,6 +139,14 @@ public class WindowTests
             w.WaitFor(() => w.Enabled("Play"));
             Assert.Contains(sub, w.Texts());
             Assert.Contains("Up to date", w.Texts());
+
+            // A folder typed into the box is checked once the box is left, and the game goes there.
+            string typed = Here.Fresh("typed");
+            w.On(() => { var box = Window.Find(w.Form, sub); box.Focus(); box.Text = typed; return Window.Find(w.Form, "Change...").Focus(); });
+            w.WaitFor(() => w.Enabled("Install"));
+            w.Click("Install");
+            w.WaitFor(() => w.Enabled("Play"));
+            Assert.Equal("1.0.0", Here.Version(typed));
         }
     }
 
