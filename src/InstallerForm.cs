@@ -24,14 +24,13 @@ static class Config
 
 internal class InstallerForm : Form
 {
-    readonly Installer inst;
     readonly bool auto;
     Label title, info, status, detail, folderLabel; TextBox folder;
     Button change, go, cancel, notes;
     ProgressBar bar;
     string exePath;                   // set once installed; the Play button then launches it
     string manifestUrl;
-    Installer inst_;
+    Installer inst;
 
     public InstallerForm(string manifestUrl, string dir, bool auto)
     {
@@ -67,13 +66,13 @@ internal class InstallerForm : Form
         change.Click += delegate { using (var d = new FolderBrowserDialog { Description = "Choose a folder for the game" })
                                      if (d.ShowDialog() == DialogResult.OK) { folder.Text = Path.Combine(d.SelectedPath, "Trade Routes Online"); Prepare(); } };
         // A folder typed into the box is checked again too, once the box is left.
-        folder.Leave += delegate { if (folder.Text != inst_.Dir) Prepare(); };
+        folder.Leave += delegate { if (folder.Text != inst.Dir) Prepare(); };
         // After an install or when up to date, exePath is set and the button plays; otherwise it
         // installs.
         go.Click     += delegate { if (exePath != null) { Process.Start(exePath); Close(); } else StartInstall(); };
         // Only raises a flag for the worker to notice; the window closes at once and the
         // background thread ends with the process.
-        cancel.Click += delegate { if (inst_ != null) inst_.Cancel = true; Close(); };
+        cancel.Click += delegate { if (inst != null) inst.Cancel = true; Close(); };
         Shown        += (_, __) => Prepare();
     }
 
@@ -81,11 +80,11 @@ internal class InstallerForm : Form
     // first; on a fresh install, the latest release only.
     void ShowNotes()
     {
-        if (inst_ == null || inst_.M == null || inst_.M.release_notes == null || inst_.M.release_notes.Length == 0) return;
-        string have = inst_.InstalledVersion();
+        if (inst == null || inst.M == null || inst.M.release_notes == null || inst.M.release_notes.Length == 0) return;
+        string have = inst.InstalledVersion();
         var sb = new System.Text.StringBuilder();
         int shown = 0;
-        foreach (ReleaseNote rn in inst_.M.release_notes)
+        foreach (ReleaseNote rn in inst.M.release_notes)
         {
             // Stops at the installed version, so only releases newer than it are listed; if that
             // version is not in the list, every note is shown.
@@ -136,7 +135,7 @@ internal class InstallerForm : Form
         go.Enabled = false; status.Text = ""; detail.Text = ""; bar.Value = 0; exePath = null; go.Text = "Install";
         // Each Prepare makes a new Installer, so Cancel and the notes act on the folder most
         // recently chosen.
-        inst_ = new Installer(manifestUrl, folder.Text, delegate(string s, string d, double f)
+        inst = new Installer(manifestUrl, folder.Text, delegate(string s, string d, double f)
         {
             Ui(delegate { status.Text = s; detail.Text = d;
                 // A negative fraction means progress is unknown and switches the bar to marquee;
@@ -147,7 +146,7 @@ internal class InstallerForm : Form
         // The manifest fetch and disk check run off the UI thread; every control change goes back
         // through Ui. The thread keeps its own Installer, and its results are dropped once a
         // later Prepare has replaced it.
-        Installer cur = inst_;
+        Installer cur = inst;
         new Thread(delegate()
         {
             try {
@@ -160,7 +159,7 @@ internal class InstallerForm : Form
                 bool enough = free > (m.unpacked_size + m.size + 200L * 1024 * 1024);
                 Ui(delegate
                 {
-                    if (cur != inst_) return;
+                    if (cur != inst) return;
                     notes.Enabled = ( m.release_notes != null && m.release_notes.Length > 0 );
                     info.Text = "Version " + m.version + "   -   download " + Installer.Size(m.size)
                                 + "   -   needs about " + Installer.Size(m.unpacked_size + m.size) + " of free space (" + Installer.Size(free) + " free)\r\n" + (m.notes ?? "");
@@ -182,7 +181,7 @@ internal class InstallerForm : Form
             } catch (Exception e) {
                 // Any failure in fetching or reading the manifest ends here, leaving Install
                 // disabled.
-                Ui(delegate { if (cur != inst_) return; info.Text = "Could not reach the game server."; status.Text = "No connection";
+                Ui(delegate { if (cur != inst) return; info.Text = "Could not reach the game server."; status.Text = "No connection";
                     detail.Text = e.Message + "\r\nCheck your internet connection, then close this window and open the installer again."; bar.Style = ProgressBarStyle.Continuous; });
             }
         }) { IsBackground = true }.Start();
@@ -198,8 +197,8 @@ internal class InstallerForm : Form
         worker = new Thread(delegate()
         {
             try {
-                string exe = inst_.Install();
-                Ui(delegate { exePath = exe; status.Text = "Installed"; detail.Text = "Trade Routes Online " + inst_.M.version + " is ready. A shortcut is on your desktop."; bar.Value = 100; go.Text = "Play"; go.Enabled = true; cancel.Text = "Close"; });
+                string exe = inst.Install();
+                Ui(delegate { exePath = exe; status.Text = "Installed"; detail.Text = "Trade Routes Online " + inst.M.version + " is ready. A shortcut is on your desktop."; bar.Value = 100; go.Text = "Play"; go.Enabled = true; cancel.Text = "Close"; });
             } catch (OperationCanceledException) {
                 // Cancel reaches the worker as OperationCanceledException rather than as a
                 // failure.
