@@ -89,12 +89,12 @@ internal static class Program
 
         if (silent) return new Installer(manifestUrl, dir, null).RunSilent();
 
-        Application_Run(manifestUrl, dir, auto);
+        RunWindow(manifestUrl, dir, auto);
         return 0;
     }
 
     [STAThread]
-    static void Application_Run(string manifestUrl, string dir, bool auto)
+    static void RunWindow(string manifestUrl, string dir, bool auto)
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
